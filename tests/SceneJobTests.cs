@@ -18,7 +18,7 @@ public class SceneJobTests
     public void Start_LogsLoadLineWithMeshCount()
     {
         using var run = new PluginRun();
-        Assert.Contains("Legacy Colliders v2.2.0 cargado (0 mallas legacy listas).", run.Log);
+        Assert.Contains("Legacy Colliders v2.2.0 cargado (3 mallas legacy listas).", run.Log);
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class SceneJobTests
         Assert.Equal("(10.00, 2.00, 0.20)", Get<BoxCollider>("Belt/Factory_Grate").size.ToString());
         BoxCollider added = Get<BoxCollider>("Belt/Factory_Grate (1)");
         Assert.Equal(("(10.00, 2.00, 0.20)", "Rubber"), (added.size.ToString(), added.sharedMaterial.name));
-        Assert.Contains("Escena 'Factory': 2 colisiones legacy restauradas.", run.Log);
+        Assert.Contains("Escena 'Factory': 3 colisiones legacy restauradas.", run.Log);
     }
 
     [Fact]
@@ -94,12 +94,13 @@ public class SceneJobTests
     }
 
     [Fact]
-    public void VerboseLogging_LogsEachCompound()
+    public void VerboseLogging_LogsEachRestoredObjectAndCompound()
     {
         using var run = new PluginRun("[General]\nVerboseLogging = true\n");
         LoadSample("Factory.json");
         Assert.Contains("[Legacy] Compuesto 'Generator': 2 cajas simplificadas -> 11 cajas legacy.", run.Log);
         Assert.Contains("[Legacy] Compuesto 'Belt': 1 cajas simplificadas -> 6 cajas legacy.", run.Log);
+        Assert.Contains("[Legacy] Wheel -> BigWheel (verts=8, convex=False, reemplazados=1)", run.Log);
     }
 
     [Fact]
