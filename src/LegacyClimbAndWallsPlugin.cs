@@ -93,6 +93,10 @@ namespace LegacyClimbAndWalls
                 int restored = LegacyColliderRestorer.RestoreScene(scene);
                 if (restored > 0)
                     ModLogger?.LogInfo($"[Legacy] Escena '{scene.name}' (pasada +{delaySeconds:0.0}s): +{restored} colisiones restauradas.");
+
+                int rescued = LegacyColliderRestorer.RescueItemsInsideHouseCounter();
+                if (rescued > 0)
+                    ModLogger?.LogInfo($"[Legacy] Escena '{scene.name}': {rescued} objetos rescatados del mostrador.");
             }
             catch (Exception ex)
             {
