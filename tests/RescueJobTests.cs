@@ -11,9 +11,9 @@ public class RescueJobTests
           {"name": "Cube.005", "position": [0, 0.45, 0], "colliders": [{"type": "Box", "size": [2, 0.9, 1], "enabled": {{(enabled ? "true" : "false")}}}]}]}]}
         """;
 
-    private static string Item(string name, string y, string extra = "\"components\": [\"Pickup\"]") => $$"""
+    private static string Item(string name, string y, string components = "\"Pickup\"", string kinematic = "false") => $$"""
         {"name": "{{name}}", "position": [0.5, {{y}}, 0.2], "colliders": [{"type": "Box", "size": [0.2, 0.2, 0.2]}],
-         "rigidbody": {"velocity": [0, -1, 0], "angularVelocity": [1, 0, 0]}, {{extra}}}
+         "rigidbody": {"isKinematic": {{kinematic}}, "velocity": [0, -1, 0], "angularVelocity": [1, 0, 0]}, "components": [{{components}}]}
         """;
 
     private static Vector3 Position(string path) => Get<Rigidbody>(path).position;
@@ -23,8 +23,8 @@ public class RescueJobTests
     {
         using var run = new PluginRun();
         Load("House", "[" + string.Join(",", Counter(true), Item("Mug", "0.3"), Item("Lamp", "0.8"),
-            Item("Crate", "0.3", "\"components\": [\"Pickup\"], \"rigidbody\": {\"isKinematic\": true}"),
-            Item("Stone", "0.3", "\"tag\": \"Untagged\""), Item("PlayerHand", "0.3")) + "]");
+            Item("Crate", "0.3", kinematic: "true"),
+            Item("Stone", "0.3", components: ""), Item("PlayerHand", "0.3")) + "]");
         Time.Advance(3.5f);
 
         var mug = Get<Rigidbody>("Mug");
