@@ -15,12 +15,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>Takes its Name and GUID from its [BepInPlugin]: the log source and BepInEx/config/GUID.cfg.</summary>
@@ -43,15 +41,15 @@ namespace BepInEx.Logging
     /// <summary>Writes each message with its level and source to standard output.</summary>
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _sourceName = sourceName; }
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{_sourceName,10}] {data}");
     }
 }
 

@@ -55,7 +55,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
-        public Scene scene => new Scene(transform.root.gameObject.ownScene);
 
         /// <summary>A new object is a root of the active scene.</summary>
         public GameObject(string name)
