@@ -180,10 +180,10 @@ internal static class LegacyColliderRestorer
     /// <summary>
     /// Chooses which object receives the MeshCollider. A mesh named "...LOD_0" may sit under a
     /// parent that holds the collider. Up to two ancestors are checked, and only while each step
-    /// has effectively zero local offset (squared length ≤ 0.0001, i.e. under 1 cm) and unit scale,
-    /// so the mesh vertices line up with the parent's space. Example: "Rock_LOD_0" at local
-    /// (0,0,0), scale 1, under "Rock" with an enabled BoxCollider returns "Rock". Otherwise the
-    /// mesh's own object is returned.
+    /// has effectively zero local offset (squared length ≤ 0.0001, i.e. under 1 cm), no local
+    /// rotation (0.1° at most) and unit scale, so the mesh vertices line up with the parent's
+    /// space. Example: "Rock_LOD_0" at local (0,0,0), scale 1, under "Rock" with an enabled
+    /// BoxCollider returns "Rock". Otherwise the mesh's own object is returned.
     /// </summary>
     private static GameObject ResolveColliderTarget(GameObject meshGo)
     {
@@ -197,6 +197,7 @@ internal static class LegacyColliderRestorer
 
             if (current.localPosition.sqrMagnitude > 0.0001f) { break; }
             if ((current.localScale - Vector3.one).sqrMagnitude > 0.0001f) { break; }
+            if (Quaternion.Angle(current.localRotation, Quaternion.identity) > 0.1f) { break; }
 
             current = parent;
             if (HasAnyActivePrimitive(current.gameObject)) { return current.gameObject; }

@@ -39,6 +39,8 @@ public class MeshJobTests
               {"name": "Off", "mesh": {"name": "BigWheel", "size": [4.12, 4, 1]}, "colliders": [{"type": "Box"}]},
               {"name": "Rock", "colliders": [{"type": "Box"}], "children": [
                 {"name": "Rock_LOD_0", "mesh": {"name": "BigWheel", "size": [2, 2, 0.5]}}]},
+              {"name": "Tilted", "colliders": [{"type": "Box"}], "children": [
+                {"name": "Tilted_LOD_0", "rotation": [0, 0.7071068, 0, 0.7071068], "mesh": {"name": "BigWheel", "size": [2, 2, 0.5]}}]},
               {"name": "Props", "children": [{"name": "Armature", "children": [
                 {"name": "Arm", "mesh": {"name": "BigWheel", "size": [2, 2, 0.5]}, "colliders": [{"type": "Box"}]}]}]},
               {"name": "Merged", "mesh": {"name": "BigWheel", "size": [2, 2, 0.5]}, "colliders": [{"type": "Box", "size": [2, 2, 5]}]},
@@ -54,6 +56,8 @@ public class MeshJobTests
         Assert.Null(MeshOf("Off"));
         Assert.Equal("Legacy_BigWheel", MeshOf("Rock"));
         Assert.Null(Get<MeshCollider>("Rock/Rock_LOD_0"));
+        Assert.Null(MeshOf("Tilted"));
+        Assert.True(Get<BoxCollider>("Tilted").enabled);
         Assert.Null(MeshOf("Props/Armature/Arm"));
         Assert.Null(MeshOf("Merged"));
         Assert.Null(MeshOf("Cart"));

@@ -30,6 +30,13 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+        /// <summary>Angle in degrees between two rotations; q and -q are the same rotation.</summary>
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
+            return (float)(Math.Acos(dot) * 2.0 * 180.0 / Math.PI);
+        }
     }
 
     public struct Bounds
