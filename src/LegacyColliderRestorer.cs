@@ -400,8 +400,8 @@ internal static class LegacyColliderRestorer
         if (!_processedObjects.Add(id)) { return false; }
         if (IsProtectedHierarchy(rootGo.transform)) { return false; }
 
-        Transform oldRootTransform = rootGo.transform;
-        int childCount = oldRootTransform.childCount;
+        Transform rootTransform = rootGo.transform;
+        int childCount = rootTransform.childCount;
 
         int disabled = 0;
         int capturedLayer = rootGo.layer;
@@ -413,7 +413,7 @@ internal static class LegacyColliderRestorer
 
         for (int i = 0; i < childCount; i++)
         {
-            Transform child = oldRootTransform.GetChild(i);
+            Transform child = rootTransform.GetChild(i);
             if (!string.Equals(child.name, "COLLIDER", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
@@ -443,7 +443,7 @@ internal static class LegacyColliderRestorer
         GameObject holder = new GameObject(HolderObjectName) { layer = capturedLayer, tag = capturedTag };
         Transform holderTransform = holder.transform;
         // An identity local transform puts the BoxSpec values in the root's own space.
-        holderTransform.SetParent(oldRootTransform, false);
+        holderTransform.SetParent(rootTransform, false);
         holderTransform.localPosition = Vector3.zero;
         holderTransform.localRotation = Quaternion.identity;
         holderTransform.localScale    = Vector3.one;
@@ -464,14 +464,14 @@ internal static class LegacyColliderRestorer
             }
 
             GameObject child = new GameObject("LegacyBox") { layer = capturedLayer, tag = capturedTag };
-            Transform ct = child.transform;
-            ct.SetParent(holderTransform, false);
-            ct.localPosition = spec.Position;
-            ct.localRotation = spec.Rotation;
+            Transform childTransform = child.transform;
+            childTransform.SetParent(holderTransform, false);
+            childTransform.localPosition = spec.Position;
+            childTransform.localRotation = spec.Rotation;
             // The size goes in the child's scale while the collider stays a unit cube. Example:
             // Scale (1.295, 1.371, 2.273) yields a box with exactly those dimensions, turned 90°
             // about Z.
-            ct.localScale    = spec.Scale;
+            childTransform.localScale    = spec.Scale;
 
             BoxCollider childCol = child.AddComponent<BoxCollider>();
             childCol.center   = Vector3.zero;
@@ -481,7 +481,7 @@ internal static class LegacyColliderRestorer
 
         if (restoreBeltChildren)
         {
-            RestoreBeltWheelsChildren(oldRootTransform, capturedMat);
+            RestoreBeltWheelsChildren(rootTransform, capturedMat);
         }
 
         if (LegacyClimbAndWallsPlugin.VerboseLogging.Value)
