@@ -20,7 +20,7 @@ namespace LegacyClimbAndWalls;
 /// <see cref="MeshCollider"/> legacy o por cajas compuestas legacy, y rescata objetos atrapados
 /// dentro del mostrador de la casa.
 ///
-/// • Nunca se ejecuta en player/cámara/.
+/// • Nunca se ejecuta en player/cámara.
 /// </summary>
 internal static class LegacyColliderRestorer
 {
